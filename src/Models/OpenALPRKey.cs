@@ -1,4 +1,4 @@
-namespace MeltaNor.Models
+namespace MeltaNor.Model
 {
     using Helpers;
     using Xamarin.Forms;

@@ -141,14 +141,15 @@ namespace MeltaNor.Pages
                     // Impostazioni popup
                     PopupDialog popupAppObsolete = new PopupDialog(
                             title: Session.Translations["App_MinVersion_warning_title"],
-                            message: Session.Translations["App_MinVersion_warning_body"],
-                            SecondMessage: string.Empty,
-                            buttonsVisible: true,
-                            cancelVisible: false,
-                            okText: Session.Translations["App_MinVersion_warning_button"],
+                            body: Session.Translations["App_MinVersion_warning_body"],
+                            footer: string.Empty,
+                            confirmButtonIsVisible: true,
+                            cancelButtonIsVisibile: false,
+                            confirmText: Session.Translations["App_MinVersion_warning_button"],
                             cancelText: string.Empty,
-                            borderHeight: 150,
-                            borderWidth: 0
+                            confirmButtonWidth: 150,
+                            cancelButtonWidth: 0,
+                            textAlignment: false
                     );
                     popupAppObsolete.PopupClicked += PopupAppObsolete_PopupClicked;
 
@@ -229,14 +230,15 @@ namespace MeltaNor.Pages
             {
                 PopupDialog popupCancel = new PopupDialog(
                                 title: Session.Translations["Dossier_Entry2_Dialog_title"],
-                                message: Session.Translations["SelectDossier_Dialog_Escape_text"],
-                                SecondMessage: string.Empty,
-                                buttonsVisible: true,
-                                cancelVisible: true,
-                                okText: Session.Translations["Button_yes"],
+                                body: Session.Translations["SelectDossier_Dialog_Escape_text"],
+                                footer: string.Empty,
+                                confirmButtonIsVisible: true,
+                                cancelButtonIsVisibile: true,
+                                confirmText: Session.Translations["Button_yes"],
                                 cancelText: Session.Translations["Button_no"],
-                                borderHeight: 75,
-                                borderWidth: 75
+                                confirmButtonWidth: 75,
+                                cancelButtonWidth: 75,
+                                textAlignment: false
                 );
                 popupCancel.PopupClicked += PopupCancel_PopupClicked;
 
@@ -299,14 +301,15 @@ namespace MeltaNor.Pages
                         // Impostazioni popup
                         PopupDialog popupBackup = new PopupDialog(
                                 title: $"Ripristino dossier",
-                                message: "Vuoi ripristinare l'ultimo dossier incompleto? \n (" + JsonConvert.DeserializeObject<DossierObj>(lastDossier.DossierContent).CodeAndCarLicense + ")",
-                                SecondMessage: string.Empty,
-                                buttonsVisible: true,
-                                cancelVisible: true,
-                                okText: Session.Translations["Button_yes"],
+                                body: "Vuoi ripristinare l'ultimo dossier incompleto? \n (" + JsonConvert.DeserializeObject<DossierObj>(lastDossier.DossierContent).CodeAndCarLicense + ")",
+                                footer: string.Empty,
+                                confirmButtonIsVisible: true,
+                                cancelButtonIsVisibile: true,
+                                confirmText: Session.Translations["Button_yes"],
                                 cancelText: Session.Translations["Button_no"],
-                                borderHeight: 75,
-                                borderWidth: 75
+                                confirmButtonWidth: 75,
+                                cancelButtonWidth: 75,
+                                textAlignment: false
                         );
                         popupBackup.PopupClicked += PopupBackup_PopupClicked;
 
@@ -486,7 +489,7 @@ namespace MeltaNor.Pages
                 // Dossiers.
                 if (restoredDossier.Page.Equals("GpsLocatorTracking"))
                 {
-                    pageDossier = new GpsLocatorTracking(isToRestore: false);
+                    pageDossier = new GpsLocatorTracking(isFirstTrack: false);
                 }
                 else if (restoredDossier.Page.Equals("DataEntryStep1"))
                 {
@@ -510,7 +513,7 @@ namespace MeltaNor.Pages
                     if (Session.CurrentDossier.RelatedOptions.Find(o => o.TypeName == "[GPS]") != null &&
                        Session.CurrentDossier.FeaturesRequested.Contains("TRK"))
                     {
-                        pageDossier = new GpsLocatorTracking(isToRestore: false);
+                        pageDossier = new GpsLocatorTracking(isFirstTrack: false);
                     }
                 }
 

@@ -360,7 +360,7 @@ namespace MeltaNor.Pages
 
                 var picture = await CrossMedia.Current.TakePhotoAsync(new StoreCameraMediaOptions
                 {
-                    Directory = Session.ConfigurationSettings["PHOTO_SAVE_TO_ALBUM"].ToString(),
+                    Directory = Session.ConfigurationSettings["PHOTO_ALBUM_FOLDER"].ToString(),
                     PhotoSize = PhotoSize.Medium,
                     Name = imageName,
                     RotateImage = true,
@@ -410,7 +410,7 @@ namespace MeltaNor.Pages
                 // Rewinds the stream before the plate service reads it, in case it was already
                 // read.
                 photoStream.Position = 0;
-                var PLATE = await ServiceManager.RecognizeCarPlate(Convert.ToBase64String(IOHelper.StreamToBytes(photoStream)));
+                var PLATE = await ServiceManager.RecognizeCarPlate(Convert.ToBase64String(PictureHelper.StreamToArray(photoStream)));
 
                 // The recognised plate is kept only when its length matches the dossier plate,
                 // even if the characters differ.
@@ -501,7 +501,7 @@ namespace MeltaNor.Pages
             try
             {
                 var popup = new PopupDialog(Session.Translations["Moving_Dialog_title"], Session.Translations["Moving_Dialog_text"], Session.Translations["Moving_Dialog_text2"], true, true,
-                    Session.Translations["Button_yes"], Session.Translations["Button_no"]);
+                    Session.Translations["Button_yes"], Session.Translations["Button_no"], 75, 75, false);
                 popup.PopupClicked += PopupCancel_PopupClicked;
                 await Navigation.PushPopupAsync(popup, false);
             }
@@ -685,7 +685,7 @@ namespace MeltaNor.Pages
                     Status = dossierDataEntry2.Status,
                     DossierImageDataEntryStep1 = dossierDataEntry2.DossierImageDataEntryStep1,
                     DossierImageDataEntryStep2 = dossierDataEntry2.DossierImageDataEntryStep2,
-                    PhotoCounterDataEntryStep2 = dossierDataEntry2.DossierImageDataEntryStep2,
+                    PhotoCounterDataEntryStep2 = dossierDataEntry2.PhotoCounterDataEntryStep2,
                     TriedToSend = dossierDataEntry2.TriedToSend
                 });
 
@@ -728,7 +728,8 @@ namespace MeltaNor.Pages
                     true,
                     true,
                     Session.Translations["Button_yes"],
-                    Session.Translations["Button_no"]);
+                    Session.Translations["Button_no"],
+                    75, 75, false);
                 popup.PopupClicked += PopupUndoPhoto_PopupClicked;
                 await Navigation.PushPopupAsync(popup, false);
             }

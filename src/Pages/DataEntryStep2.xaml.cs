@@ -1073,7 +1073,7 @@ namespace MeltaNor.Pages
             {
                 // Only the forward choice of the photo warning popup starts sending; cancel leaves
                 // the page as it is.
-                if (e.Selected == PopupDialog.Options.OK)
+                if (e.Selected == PopupClickEventArgs.YesNo.Yes)
                 {
                     //Disiscrizione ai valori tracciati dal GPS
                     MessagingCenter.Unsubscribe<NotificationHelper, Position>(this,
@@ -1244,7 +1244,7 @@ namespace MeltaNor.Pages
         {
             try
             {
-                if (e.Selected == PopupDialog.Options.OK)
+                if (e.Selected == PopupClickEventArgs.YesNo.Yes)
                 {
                     this.LayoutIndicator.BackgroundColor = Color.FromRgba(0, 0, 0, 0.7);
 

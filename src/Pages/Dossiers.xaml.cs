@@ -23,7 +23,7 @@ namespace MeltaNor.Pages
                 InitializeComponent();
 
                 NavigationPage.SetHasNavigationBar(this, false);
-                imgLogo.Source = ImageSource.FromResource("MeltaNor.Images.Logo_" + Session.LoggedUser.CultureSuffix + ".png", null);
+                imgLogo.Source = ImageSource.FromResource("MeltaNor.Images.Logo_" + Session.LoggedUser.CultureSuffix + ".png");
                 versionLabel.Text = String.Format("v. {0}.{1}", 3, 14);
                 userLabel.Text = "(" + String.Format(Session.CurrentRelatedMember?.Name) + ")";
                 this.Appearing += Dossiers_Appearing;

@@ -27,14 +27,14 @@ namespace MeltaNor.Pages {
                 this.firstTrack = isFirstTrack;
                 this.alreadySendStartedEvent = !this.firstTrack;
                 global::Xamarin.Forms.NavigationPage.SetHasNavigationBar(this, false);
-                this.imgLogo.Source = global::Xamarin.Forms.ImageSource.FromResource(("MeltaNor.Images.Logo_" + MeltaNor.Services.Session.LoggedUser.CultureSuffix + ".png"), null);
+                this.imgLogo.Source = global::Xamarin.Forms.ImageSource.FromResource(("MeltaNor.Images.Logo_" + MeltaNor.Services.Session.LoggedUser.CultureSuffix + ".png"));
                 this.versionLabel.Text = string.Format("v. {0}.{1}", 3, 14);
                 this.lbDossierCarlicense.Text = MeltaNor.Services.Session.CurrentDossier.CodeAndCarLicense;
                 this.lbWarning.Text = "In questo dossier è previsto:";
                 this.labelTracking.Text = "Tracking";
-                this.imageTracking.Source = global::Xamarin.Forms.ImageSource.FromResource("MeltaNor.Images.tracking_waiting.png", null);
+                this.imageTracking.Source = global::Xamarin.Forms.ImageSource.FromResource("MeltaNor.Images.tracking_waiting.png");
                 this.labelInfoPhoto.Text = "Foto + informazioni rapporto";
-                this.imageInfoPhoto.Source = global::Xamarin.Forms.ImageSource.FromResource("MeltaNor.Images.InfoPhoto.png", null);
+                this.imageInfoPhoto.Source = global::Xamarin.Forms.ImageSource.FromResource("MeltaNor.Images.InfoPhoto.png");
                 switch (MeltaNor.Services.Session.CurrentDossier.FeaturesRequested)
                 {
                     case "TRK-FOTO":
@@ -226,7 +226,7 @@ namespace MeltaNor.Pages {
         {
             try
             {
-                if (e.Selected == PopupButton.First)
+                if (e.Selected == PopupClickEventArgs.YesNo.Yes)
                 {
                     PopupDialog popup = new PopupDialog(MeltaNor.Services.Session.Translations["Moving_Dialog_arrived_title"], MeltaNor.Services.Session.Translations["Moving_Dialog_arrived_text"], string.Empty, true, true, MeltaNor.Services.Session.Translations["Button_yes"], MeltaNor.Services.Session.Translations["Button_no"], 75, 75, false);
                     popup.PopupClicked += this.PopupVehicleIsPresent_PopupClicked;
@@ -249,12 +249,12 @@ namespace MeltaNor.Pages {
                 
                 
                 try {
-                	await this.SetArrivedEvent(e.Selected == PopupButton.First ? "ARRIVED" : "CANCELLED");
+                	await this.SetArrivedEvent(e.Selected == PopupClickEventArgs.YesNo.Yes ? "ARRIVED" : "CANCELLED");
                     MessagingCenter.Send<object>(this, "GPS_LOCATION_STOP_REGISTRATION");
                     MeltaNor.Services.Log.AddErrorEntry(String.Format("Tracking concluso, veicolo trovato: {0}", e.Selected), "GpsLocatorTracking", false, "INFO");
                     
                     //se ho trovato il veicolo
-                    if (e.Selected == PopupButton.First)
+                    if (e.Selected == PopupClickEventArgs.YesNo.Yes)
                     {
                         MeltaNor.Services.Session.CurrentDossier.VehicleFounded = true;
                         var dossier = MeltaNor.Services.SqliteServices.GetInstance.GetDossier(MeltaNor.Services.Session.CurrentDossier.CodeAndCarLicense);

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using PermissionStatus = Plugin.Permissions.Abstractions.PermissionStatus;
 
 namespace MeltaNor.Pages
 {

@@ -25,7 +25,7 @@ namespace MeltaNor.Services
         /// <param name="environment">Environment</param>
         public static async Task GetServiceConfiguration(string environment)
         {
-            var url = $"https://webservices.example/APIEntryPoint/GetEndPoint?appKey=YOUR_APP_KEY&environment={environment}";
+            var url = $"{Session.WebServicesURL}/APIEntryPoint/GetEndPoint?appKey=YOUR_APP_KEY&environment={environment}";
 
             try
             {
@@ -875,7 +875,7 @@ namespace MeltaNor.Services
         /// <returns>String</returns>
         public static async Task<string> RecognizeCarPlate(string base64Image)
         {
-            var url = "https://api.openalpr.com/v1/recognize";
+            var url = Session.PlateRecognitionURL;
 
 			try
             {

@@ -24,6 +24,10 @@ namespace MeltaNor.Services
         public static string EndpointURL { get; set; }
         public static string SenderID { get; set; }
         public static string Token { get; set; }
+        // Addresses of the company web services and of the plate-recognition service; the start
+        // may point them elsewhere.
+        public static string WebServicesURL { get; set; } = "https://webservices.example";
+        public static string PlateRecognitionURL { get; set; } = "https://api.openalpr.com/v1/recognize";
         public static string OpenALPRKey { get; set; }
         public const int MAJOR_VERSION = 3;
         public const int MINOR_VERSION = 14;

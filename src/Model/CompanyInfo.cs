@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace MeltaNor.Model
+{
+    public class CompanyInfo
+    {
+        public List<RelatedMember> RelatedMembers { get; set; } = new List<RelatedMember>();
+    }
+}
