@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using MeltaNor.Server;
+using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MeltaNor.Tests
+{
+    /// <summary>
+    /// The back-end stand-in on a free loopback port, in this process.
+    /// </summary>
+    public sealed class Server : IDisposable
+    {
+        private readonly List<string> lines = new List<string>();
+        private readonly WebApplication web;
+
+        public Server(string seedFile = null)
+        {
+            var backEnd = new BackEnd(seedFile ?? Path.Combine(AppContext.BaseDirectory, "seed.json"), line => { lock (lines) lines.Add(line); });
+            web = BackEnd.Create(new[] { "--urls", "http://127.0.0.1:0" }, backEnd);
+            web.StartAsync().Wait();
+            Url = web.Urls.First();
+            State = () => JObject.Parse(backEnd.State());
+        }
+
+        public string Url { get; }
+        public Func<JObject> State { get; }
+        public string Log { get { lock (lines) return string.Join("\n", lines); } }
+
+        public void Dispose() => web.StopAsync().Wait();
+    }
+
+    /// <summary>
+    /// The app started as the README says, in a process of its own with its own data folder,
+    /// driven through the device shell.
+    /// </summary>
+    public sealed class AppRun : IDisposable
+    {
+        private readonly Process process;
+        private readonly StringBuilder output = new StringBuilder();
+
+        public AppRun(Server server, string data = null)
+        {
+            Data = data ?? Directory.CreateTempSubdirectory("meltanor-").FullName;
+            var configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name;
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "MeltaNor.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            var start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            foreach (var arg in new[] { Path.Combine(root, "console", "bin", configuration, "net10.0", "MeltaNor.Console.dll"), "--data", Data })
+                start.ArgumentList.Add(arg);
+            if (server != null) { start.ArgumentList.Add("--server"); start.ArgumentList.Add(server.Url); }
+            process = Process.Start(start);
+            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public string Data { get; }
+        public string Output { get { lock (output) return output.ToString(); } }
+
+        public AppRun Send(params string[] commands)
+        {
+            foreach (var command in commands) process.StandardInput.WriteLine(command);
+            process.StandardInput.Flush();
+            return this;
+        }
+
+        /// <summary>
+        /// Runs shell commands and waits until the output printed since holds the text.
+        /// </summary>
+        public string WaitFor(string text, params string[] commands)
+        {
+            var from = Output.Length;
+            Send(commands);
+            var seconds = 90;
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < end)
+            {
+                var seen = Output.Substring(from);
+                if (seen.Contains(text)) return seen;
+                if (process.HasExited) { process.WaitForExit(); Assert.Fail("The app ended with " + process.ExitCode + ". Output:\n" + Output); }
+                Thread.Sleep(100);
+            }
+            Assert.Fail("Did not see \"" + text + "\". Output:\n" + Output);
+            return null;
+        }
+
+        /// <summary>
+        /// Runs shell commands, then `until text`, and returns the screen printed after it.
+        /// </summary>
+        public string Until(string text, params string[] commands)
+        {
+            var from = Output.Length;
+            Send(commands);
+            Send("until " + text);
+            var mark = "> until " + text;
+            var end = DateTime.UtcNow.AddSeconds(90);
+            while (DateTime.UtcNow < end)
+            {
+                var seen = Output.Substring(from);
+                var at = seen.IndexOf(mark);
+                if (at >= 0 && seen.IndexOf("== end ==", at) > 0)
+                {
+                    seen = seen.Substring(at);
+                    Assert.False(seen.Contains("TIMEOUT waiting for"), "Did not see \"" + text + "\". Output:\n" + Output);
+                    return seen.Substring(0, seen.IndexOf("== end =="));
+                }
+                if (process.HasExited) { process.WaitForExit(); Assert.Fail("The app ended with " + process.ExitCode + ". Output:\n" + Output); }
+                Thread.Sleep(100);
+            }
+            Assert.Fail("No screen after until " + text + ". Output:\n" + Output);
+            return null;
+        }
+
+        public void Quit()
+        {
+            Send("quit");
+            process.StandardInput.Close();
+            if (!process.WaitForExit(30000)) process.Kill();
+            process.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited) Quit();
+        }
+    }
+}

@@ -1,0 +1,50 @@
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace MeltaNor.Tests
+{
+    /// <summary>
+    /// The steps most jobs start with, through the device shell.
+    /// </summary>
+    public static class Steps
+    {
+        public const string UserGuid = "a1f0c3de-5b2e-4c8a-9d61-2f4e8b7c1a01";
+
+        public static string Login(this AppRun app, string username = "mrossi", string password = "Soccorso1") =>
+            app.Until("== ActiveUsers ==", "until loginButton", "type usernameEntry " + username, "type passwordEntry " + password, "tap loginButton");
+
+        public static string ChooseDriver(this AppRun app, int row = 1) =>
+            app.Until("row 1: D101", "until Marco Verdi", "row soccorritoriList " + row, "tap avantiButton");
+
+        /// <summary>
+        /// Claims the case file on the given list row and answers the claim popup yes.
+        /// </summary>
+        public static string Claim(this AppRun app, string code, string waitFor) =>
+            app.Until(waitFor, "until " + code, "row dossiersList " + Row(app, code), "tap avantiButton", "until confirmButton", "tap confirmButton");
+
+        private static int Row(AppRun app, string code)
+        {
+            app.Until(code);
+            var screen = app.Until("dossiersList");
+            var line = screen.Split('\n').Last(l => l.Contains("row ") && l.Contains(code));
+            return int.Parse(line.Trim().Split(' ')[1].TrimEnd(':'));
+        }
+
+        public static JObject Dossier(this Server server, string code, string environment = "PROD") =>
+            (JObject)server.State()[environment]["Dossiers"].First(d => (string)d["Code"] == code);
+
+        /// <summary>
+        /// A picture file with a `plate=` text comment, as the plate stand-in reads it.
+        /// </summary>
+        public static string Picture(this AppRun app, string name, string plate = null)
+        {
+            var path = Path.Combine(app.Data, name + ".jpg");
+            var comment = System.Text.Encoding.ASCII.GetBytes((plate != null ? "plate=" + plate : "no plate") + " " + name);
+            var bytes = new byte[] { 0xFF, 0xD8, 0xFF, 0xFE, 0, (byte)(comment.Length + 2) }
+                .Concat(comment).Concat(new byte[] { 0xFF, 0xD9 }).ToArray();
+            File.WriteAllBytes(path, bytes);
+            return path;
+        }
+    }
+}
