@@ -118,7 +118,7 @@ namespace PhoneStandIn
                 lines.Add("== Alert ==");
                 lines.Add(alert.Title);
                 lines.Add(alert.Message);
-                items.Add((null, "Button \"" + alert.Accept + "\""));
+                if (alert.Accept != null) items.Add((null, "Button \"" + alert.Accept + "\""));
                 if (alert.Cancel != null) items.Add((null, "Button \"" + alert.Cancel + "\""));
             }
             else
@@ -276,10 +276,9 @@ namespace PhoneStandIn
         {
             if (alert != null)
             {
-                Screen();
                 var args = alert;
-                bool accept = target == "1" || target == args.Accept;
-                if (!accept && target != "2" && target != args.Cancel) throw new ArgumentException("no such alert button " + target);
+                bool accept = target == args.Accept || (target == "1" && args.Accept != null);
+                if (!accept && target != args.Cancel && target != (args.Accept != null ? "2" : "1")) throw new ArgumentException("no such alert button " + target);
                 alert = null;
                 args.SetResult(accept);
                 return;

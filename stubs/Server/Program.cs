@@ -53,7 +53,7 @@ namespace MeltaNor.Server
             app.MapGet("/APIEntryPoint/GetEndPoint", (HttpContext http) => backEnd.GetEndPoint(http));
             app.MapMethods("/{environment}/PublicApi/{method}", new[] { "GET", "POST" },
                 (HttpContext http, string environment, string method) => backEnd.PublicApi(http, environment, method));
-            app.MapPost("/v1/recognize", (HttpContext http) => backEnd.Recognize(http));
+            app.MapPost("/v1/recognize", (HttpRequest request) => backEnd.Recognize(request));
             app.MapGet("/state", () => Results.Content(backEnd.State(), "application/json"));
             return app;
         }
@@ -222,9 +222,9 @@ namespace MeltaNor.Server
         /// Reads the plate from a "plate=XXX" text comment inside the picture (a JPEG comment or a
         /// PNG text chunk); only the secret key handed out by GetOpenALPRKey is accepted.
         /// </summary>
-        private async Task<IResult> Recognize(HttpContext http)
+        private async Task<IResult> Recognize(HttpRequest request)
         {
-            var form = await http.Request.ReadFormAsync();
+            var form = await request.ReadFormAsync();
             if (form["secret_key"] != (string)seed["OpenALPRKey"]["SecretKey"])
             {
                 print("recognize: refused, wrong secret key");
