@@ -24,12 +24,19 @@ namespace MeltaNor.Tests
         {
             var backEnd = new BackEnd(seedFile ?? Path.Combine(AppContext.BaseDirectory, "seed.json"), line => { lock (lines) lines.Add(line); });
             web = BackEnd.Create(new[] { "--urls", "http://127.0.0.1:0" }, backEnd);
+            web.Use(async (http, next) =>
+            {
+                if (Down) http.Abort();
+                else await next();
+            });
             web.StartAsync().Wait();
             Url = web.Urls.First();
             State = () => JObject.Parse(backEnd.State());
         }
 
         public string Url { get; }
+        /// <summary>While set, every connection is dropped: the back end is unreachable.</summary>
+        public bool Down { get; set; }
         public Func<JObject> State { get; }
         public string Log { get { lock (lines) return string.Join("\n", lines); } }
 

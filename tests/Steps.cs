@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -29,6 +30,18 @@ namespace MeltaNor.Tests
             var screen = app.Until("dossiersList");
             var line = screen.Split('\n').Last(l => l.Contains("row ") && l.Contains(code));
             return int.Parse(line.Trim().Split(' ')[1].TrimEnd(':'));
+        }
+
+        /// <summary>
+        /// The number printed for the first element of the given kind ("Entry", "Switch", ...)
+        /// that comes after the line holding the text.
+        /// </summary>
+        public static int Number(string screen, string after, string kind)
+        {
+            var lines = screen.Split('\n');
+            var start = Array.FindIndex(lines, l => l.Contains(after));
+            var line = lines.Skip(start + 1).First(l => l.Split(' ').Length > 1 && l.Split(' ')[1].StartsWith(kind));
+            return int.Parse(line.Split(' ')[0]);
         }
 
         public static JObject Dossier(this Server server, string code, string environment = "PROD") =>

@@ -1,0 +1,158 @@
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MeltaNor.Tests
+{
+    public class ClaimTests
+    {
+        [Fact]
+        public void MembersAreFilteredAndForwardOpensTheCaseFileList()
+        {
+            using var server = new Server();
+            using var app = new AppRun(server);
+            app.Login();
+            var screen = app.Until("row 1: Luca Neri", "until Anna Gialli", "type userFilter  NERI ");
+            Assert.DoesNotContain("Marco Verdi", screen);
+            screen = app.Until("Anna Gialli", "type userFilter  ");
+            Assert.Contains("avantiButton Button \"Avanti\" (disabled)", screen);
+            screen = app.Until("row 1: D101", "row soccorritoriList 2", "tap avantiButton");
+            Assert.Contains("userLabel Label \"(Luca Neri)\"", screen);
+            Assert.Contains("row 4: D105 - QR345ST", screen);
+            Assert.DoesNotContain("D104", screen);
+            Assert.Contains("PROD GetConfiguration", server.Log);
+            Assert.Contains("PROD GetOpenALPRKey", server.Log);
+        }
+
+        [Fact]
+        public void MinimumVersionAboveTheAppsShowsItsPopup()
+        {
+            var seed = JObject.Parse(File.ReadAllText("seed.json"));
+            seed["Configuration"]["APP_MIN_VERSION"] = "20991231";
+            var seedFile = Path.GetTempFileName();
+            File.WriteAllText(seedFile, seed.ToString());
+            using var server = new Server(seedFile);
+            using var app = new AppRun(server);
+            var screen = app.Until("Versione obsoleta", "until loginButton", "type usernameEntry mrossi", "type passwordEntry Soccorso1", "tap loginButton");
+            Assert.Contains("confirmButton Button \"Aggiorna\"", screen);
+            Assert.DoesNotContain("cancelButton", screen);
+        }
+
+        [Fact]
+        public void ListIsFilteredAndRefreshedEvery30Seconds()
+        {
+            using var server = new Server();
+            using var app = new AppRun(server);
+            app.Login();
+            app.ChooseDriver();
+            var screen = app.Until("row 1: D102", "type dossierFilter ef4");
+            Assert.DoesNotContain("D101", screen);
+            app.Until("row 4: D105", "type dossierFilter  ", "row dossiersList 2");
+            CloseOnServer(server, "D101");
+            screen = app.Until("row 1: D102 - EF456GH (selected)", "wait 31");
+            Assert.DoesNotContain("D101", screen);
+        }
+
+        private static void CloseOnServer(Server server, string code)
+        {
+            using var http = new System.Net.Http.HttpClient();
+            var token = http.GetStringAsync(server.Url + "/PROD/PublicApi/Login?Username=lbianchi&Password=Soccorso2").Result.Trim('"');
+            var dossier = server.Dossier(code);
+            dossier["Status"] = "Closed";
+            var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, server.Url + "/PROD/PublicApi/UpdateDossierState");
+            request.Headers.Add("token", token);
+            request.Content = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.StringContent(dossier.ToString()), "dossierJson" } };
+            Assert.True(http.SendAsync(request).Result.IsSuccessStatusCode);
+        }
+
+        [Fact]
+        public void ClaimShowsTheFeaturesAndAssignsTheCaseFile()
+        {
+            using var server = new Server();
+            using var app = new AppRun(server);
+            app.Login();
+            app.ChooseDriver();
+            var popup = app.Until("cancelButton", "row dossiersList 3", "tap avantiButton");
+            Assert.Contains("labelTracking Label \"Tracking\"", popup);
+            Assert.Contains("labelInfoPhoto Label \"Foto + informazioni rapporto\"", popup);
+            var screen = app.Until("dossiersList", "tap cancelButton");
+            Assert.Contains("avantiButton Button \"Avanti\"\n", screen.Replace("\r", ""));
+            app.Until("Pronto a partire", "tap avantiButton", "until confirmButton", "tap confirmButton");
+            var dossier = server.Dossier("D103");
+            Assert.Equal("InWorking", (string)dossier["Status"]);
+            Assert.Equal("Marco Verdi", (string)dossier["AssignedTo"]);
+            var row = Assert.Single(LocalRow.All(app.Data));
+            Assert.Equal(("D103 - IJ789KL", "Pending"), (row.DossierCode, row.Status));
+            app.Until("== GpsLocatorTracking ==", "tap confirmButton");
+        }
+
+        [Fact]
+        public void VehicleNotPresentClosesTheCaseFile()
+        {
+            using var server = new Server();
+            using var app = new AppRun(server);
+            app.Login();
+            app.ChooseDriver();
+            app.Claim("D102", "presente");
+            var screen = app.Until("row 3: D105", "tap cancelButton");
+            var dossier = server.Dossier("D102");
+            Assert.Equal(("Closed", false), ((string)dossier["Status"], (bool)dossier["VehicleFounded"]));
+            Assert.DoesNotContain("D102", screen);
+            Assert.Equal("Close", Assert.Single(LocalRow.All(app.Data)).Status);
+        }
+
+        [Fact]
+        public void VehiclePresentWithoutPhotosClosesTheCaseFile()
+        {
+            using var server = new Server();
+            using var app = new AppRun(server);
+            app.Login();
+            app.ChooseDriver();
+            app.Claim("D105", "presente");
+            app.Until("Seleziona autista", "tap confirmButton");
+            var dossier = server.Dossier("D105");
+            Assert.Equal(("Closed", true), ((string)dossier["Status"], (bool)dossier["VehicleFounded"]));
+            Assert.Equal("Close", Assert.Single(LocalRow.All(app.Data)).Status);
+        }
+
+        [Fact]
+        public void FailedUpdateShowsThePopupAgain()
+        {
+            using var server = new Server();
+            using var app = new AppRun(server);
+            app.Login();
+            app.ChooseDriver();
+            app.Claim("D105", "presente");
+            server.Down = true;
+            app.WaitFor("TOAST Errore, riprova", "tap confirmButton");
+            Assert.Contains("Il veicolo è presente?", app.Until("presente"));
+            Assert.Equal("InWorking", (string)server.Dossier("D105")["Status"]);
+        }
+
+        [Fact]
+        public void LogEntriesReachTheBackEnd()
+        {
+            var seed = JObject.Parse(File.ReadAllText("seed.json"));
+            ((JObject)seed["Configuration"]).Remove("APP_MIN_VERSION");
+            var seedFile = Path.GetTempFileName();
+            File.WriteAllText(seedFile, seed.ToString());
+            using var server = new Server(seedFile);
+            using var app = new AppRun(server);
+            app.Login();
+            app.ChooseDriver();
+            app.Claim("D105", "presente");
+            var log = server.State()["PROD"]["AppLog"].Cast<JObject>().ToList();
+            var error = log.Single(e => (string)e["Level"] == "ERROR");
+            Assert.Equal("ActiveUsers - getConfiguration", (string)error["Section"]);
+            Assert.Contains("KeyNotFoundException", (string)error["Exception"]);
+            Assert.Equal(("mrossi", Steps.UserGuid), ((string)error["Username"], (string)error["UserGuid"]));
+            var device = log.Single(e => (string)e["Level"] == "DEVICE");
+            Assert.Contains("PERMISSIONS: CAMERA: Granted", (string)device["Exception"]);
+            Assert.Equal("Marco Verdi", (string)device["DriverName"]);
+            Assert.False(string.IsNullOrEmpty((string)device["DeviceModel"]));
+            var info = log.Single(e => (string)e["Exception"] == "Preso in carico il dossier");
+            Assert.Equal(("INFO", "D105", "Marco Verdi"), ((string)info["Level"], (string)info["DossierCode"], (string)info["DriverName"]));
+        }
+    }
+}
