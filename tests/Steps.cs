@@ -48,6 +48,60 @@ namespace MeltaNor.Tests
             (JObject)server.State()[environment]["Dossiers"].First(d => (string)d["Code"] == code);
 
         /// <summary>
+        /// Claims the case file, answers that the vehicle is present and waits for step 1.
+        /// </summary>
+        public static string ToStep1(this AppRun app, string code = "D102")
+        {
+            app.Login();
+            app.ChooseDriver();
+            app.Claim(code, "presente");
+            return app.Until("carShapeImage", "tap confirmButton");
+        }
+
+        /// <summary>
+        /// Takes the given sides' photos from step 1's outline; the rear one carries the plate.
+        /// </summary>
+        public static string Photos(this AppRun app, string plate, params string[] sides)
+        {
+            string screen = null;
+            foreach (var side in sides)
+            {
+                app.WaitFor("CAMERA open", "tap carShapeImage");
+                screen = app.Until(side == "REAR" ? "RiscattaFotoButton" : "carShapeImage", "photo " + app.Picture(side, side == "REAR" ? plate : null));
+            }
+            return screen;
+        }
+
+        public static string ToStep2(this AppRun app, string plate = "EF456GH")
+        {
+            app.ToStep1();
+            app.Photos(plate, "SX", "FRONT", "DX", "REAR");
+            app.Until("targaEntry", "tap avantiButton");
+            return app.Until("== DataEntryStep2 ==", "tap confermaButton");
+        }
+
+        /// <summary>
+        /// Fills step 2's required values: the kilometres and the kind of truck.
+        /// </summary>
+        public static void FillRequired(this AppRun app)
+        {
+            var screen = app.Until("Chilometri percorsi", "tap BoolAndValueImage");
+            app.Until("\"12\"", "type " + Number(screen, "Chilometri percorsi", "Entry") + " 12");
+            screen = app.Until("Picker", "tap ListDataImage");
+            app.Until("\"Gru\"", "pick " + Number(screen, "Tipo di carro", "Picker") + " 2");
+        }
+
+        public static void Eventually(Func<bool> condition, int seconds = 30)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Xunit.Assert.True(DateTime.UtcNow < end, "condition not met in time");
+                System.Threading.Thread.Sleep(200);
+            }
+        }
+
+        /// <summary>
         /// A picture file with a `plate=` text comment, as the plate stand-in reads it.
         /// </summary>
         public static string Picture(this AppRun app, string name, string plate = null)
