@@ -34,12 +34,12 @@ namespace MeltaNor.Tests
 
         /// <summary>
         /// The number printed for the first element of the given kind ("Entry", "Switch", ...)
-        /// that comes after the line holding the text.
+        /// that comes after the label with the text.
         /// </summary>
         public static int Number(string screen, string after, string kind)
         {
             var lines = screen.Split('\n');
-            var start = Array.FindIndex(lines, l => l.Contains(after));
+            var start = Array.FindIndex(lines, l => l.Contains("Label \"" + after + "\""));
             var line = lines.Skip(start + 1).First(l => l.Split(' ').Length > 1 && l.Split(' ')[1].StartsWith(kind));
             return int.Parse(line.Split(' ')[0]);
         }
