@@ -22,12 +22,11 @@ namespace MeltaNor.Tests
         /// Claims the case file on the given list row and answers the claim popup yes.
         /// </summary>
         public static string Claim(this AppRun app, string code, string waitFor) =>
-            app.Until(waitFor, "until " + code, "row dossiersList " + Row(app, code), "tap avantiButton", "until confirmButton", "tap confirmButton");
+            app.Until(waitFor, "row dossiersList " + Row(app, code), "tap avantiButton", "until confirmButton", "tap confirmButton");
 
         private static int Row(AppRun app, string code)
         {
-            app.Until(code);
-            var screen = app.Until("dossiersList");
+            var screen = app.Until(code);
             var line = screen.Split('\n').Last(l => l.Contains("row ") && l.Contains(code));
             return int.Parse(line.Trim().Split(' ')[1].TrimEnd(':'));
         }

@@ -2,7 +2,6 @@
 // standard input, runs it on the UI thread and prints the screen (the alert if one is open, else
 // the top popup, else the top modal page, else the top page of the navigation stack).
 using System;
-using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
@@ -125,7 +124,7 @@ namespace PhoneStandIn
             {
                 Page page = PopupNavigation.PopupStack.LastOrDefault() ?? TopPage();
                 lines.Add("== " + page?.GetType().Name + " ==");
-                if (page != null) Walk(page, Names(page), 0);
+                if (page != null) Walk(page, Names(page));
             }
             for (int i = 0; i < items.Count; i++)
                 lines.Add((i + 1) + " " + items[i].Line);
@@ -143,7 +142,7 @@ namespace PhoneStandIn
             return names;
         }
 
-        private void Walk(Element element, Dictionary<Element, string> names, int depth)
+        private void Walk(Element element, Dictionary<Element, string> names)
         {
             if (element is VisualElement visual && !visual.IsVisible) return;
             names.TryGetValue(element, out var name);
@@ -155,7 +154,7 @@ namespace PhoneStandIn
             }
             if (element is ListView) return;
             foreach (var child in ((IElementController)element).LogicalChildren.ToList())
-                Walk(child, names, depth + 1);
+                Walk(child, names);
         }
 
         private static string Describe(Element element)
