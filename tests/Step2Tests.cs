@@ -26,12 +26,13 @@ namespace MeltaNor.Tests
             Assert.Contains("Button \"Foto danni[2]\"", app.Until("Foto danni[2]"));
             screen = app.Until("NoteEntry", "tap NotesImage", "type NoteEntry " + new string('n', 401));
             Assert.Contains("\"" + new string('n', 400) + "\"", screen);
-            app.Until("Inviare il dossier?", "type NoteEntry Nota del soccorritore", "tap avantiButton");
+            app.Until("Inviare il dossier?", "type NoteEntry Nota del soccorritore", "gps 45.4642 9.19", "tap avantiButton");
             app.Until("Dossier inviato", "tap confirmButton");
             app.Until("row 1: D101", "tap Ok");
 
             var dossier = server.Dossier("D102");
             Assert.Equal(("Closed", "Nota del soccorritore"), ((string)dossier["Status"], (string)dossier["Notes"]));
+            Assert.Equal(("45.4642", "9.19"), ((string)dossier["GpsLatitude"], (string)dossier["GpsLongitute"]));
             JObject Answer(string option) => dossier["DossierOptionsUserCompiled"].Cast<JObject>().Single(o => (string)o["Option"]["Guid"] == option);
             Assert.True((bool)Answer("opt-incidentato")["IsSelected"]);
             Assert.Equal((true, "3"), ((bool)Answer("opt-gomme")["IsSelected"], (string)Answer("opt-gomme")["ValueSelected"]));
