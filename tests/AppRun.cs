@@ -20,9 +20,18 @@ namespace MeltaNor.Tests
         private readonly List<string> lines = new List<string>();
         private readonly WebApplication web;
 
-        public Server(string seedFile = null)
+        /// <param name="changeSeed">Changes a copy of the seed before the server starts.</param>
+        public Server(Action<JObject> changeSeed = null)
         {
-            var backEnd = new BackEnd(seedFile ?? Path.Combine(AppContext.BaseDirectory, "seed.json"), line => { lock (lines) lines.Add(line); });
+            var seedFile = Path.Combine(AppContext.BaseDirectory, "seed.json");
+            if (changeSeed != null)
+            {
+                var seed = JObject.Parse(File.ReadAllText(seedFile));
+                changeSeed(seed);
+                seedFile = Path.GetTempFileName();
+                File.WriteAllText(seedFile, seed.ToString());
+            }
+            var backEnd = new BackEnd(seedFile, line => { lock (lines) lines.Add(line); });
             web = BackEnd.Create(new[] { "--urls", "http://127.0.0.1:0" }, backEnd);
             web.Use(async (http, next) =>
             {

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -28,11 +27,7 @@ namespace MeltaNor.Tests
         [Fact]
         public void MinimumVersionAboveTheAppsShowsItsPopup()
         {
-            var seed = JObject.Parse(File.ReadAllText("seed.json"));
-            seed["Configuration"]["APP_MIN_VERSION"] = "20991231";
-            var seedFile = Path.GetTempFileName();
-            File.WriteAllText(seedFile, seed.ToString());
-            using var server = new Server(seedFile);
+            using var server = new Server(seed => seed["Configuration"]["APP_MIN_VERSION"] = "20991231");
             using var app = new AppRun(server);
             var screen = app.Until("Versione obsoleta", "until loginButton", "type usernameEntry mrossi", "type passwordEntry Soccorso1", "tap loginButton");
             Assert.Contains("confirmButton Button \"Aggiorna\"", screen);
@@ -133,11 +128,7 @@ namespace MeltaNor.Tests
         [Fact]
         public void LogEntriesReachTheBackEnd()
         {
-            var seed = JObject.Parse(File.ReadAllText("seed.json"));
-            ((JObject)seed["Configuration"]).Remove("APP_MIN_VERSION");
-            var seedFile = Path.GetTempFileName();
-            File.WriteAllText(seedFile, seed.ToString());
-            using var server = new Server(seedFile);
+            using var server = new Server(seed => ((JObject)seed["Configuration"]).Remove("APP_MIN_VERSION"));
             using var app = new AppRun(server);
             app.Login();
             app.ChooseDriver();
