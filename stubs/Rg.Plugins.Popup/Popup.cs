@@ -26,12 +26,9 @@ namespace Rg.Plugins.Popup.Services
 
         public static IReadOnlyList<PopupPage> PopupStack => stack;
 
-        public static event EventHandler Changed;
-
         public static Task PushAsync(PopupPage page)
         {
             stack.Add(page);
-            Changed?.Invoke(null, EventArgs.Empty);
             return Task.CompletedTask;
         }
 
@@ -40,7 +37,6 @@ namespace Rg.Plugins.Popup.Services
             if (stack.Count == 0)
                 throw new InvalidOperationException("No popup to pop");
             stack.RemoveAt(stack.Count - 1);
-            Changed?.Invoke(null, EventArgs.Empty);
             return Task.CompletedTask;
         }
     }
