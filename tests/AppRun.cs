@@ -97,47 +97,42 @@ namespace MeltaNor.Tests
         /// <summary>
         /// Runs shell commands and waits until the output printed since holds the text.
         /// </summary>
-        public string WaitFor(string text, params string[] commands)
-        {
-            var from = Output.Length;
-            Send(commands);
-            var seconds = 90;
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (DateTime.UtcNow < end)
-            {
-                var seen = Output.Substring(from);
-                if (seen.Contains(text)) return seen;
-                if (process.HasExited) { process.WaitForExit(); Assert.Fail("The app ended with " + process.ExitCode + ". Output:\n" + Output); }
-                Thread.Sleep(100);
-            }
-            Assert.Fail("Did not see \"" + text + "\". Output:\n" + Output);
-            return null;
-        }
+        public string WaitFor(string text, params string[] commands) =>
+            Await(commands, seen => seen.Contains(text) ? seen : null, "Did not see \"" + text + "\"");
 
         /// <summary>
         /// Runs shell commands, then `until text`, and returns the screen printed after it.
         /// </summary>
         public string Until(string text, params string[] commands)
         {
+            var mark = "> until " + text;
+            return Await(commands.Append("until " + text).ToArray(), seen =>
+            {
+                var at = seen.IndexOf(mark);
+                if (at < 0 || seen.IndexOf("== end ==", at) < 0) return null;
+                seen = seen.Substring(at);
+                Assert.False(seen.Contains("TIMEOUT waiting for"), "Did not see \"" + text + "\". Output:\n" + Output);
+                return seen.Substring(0, seen.IndexOf("== end =="));
+            }, "No screen after until " + text);
+        }
+
+        /// <summary>
+        /// Runs shell commands and waits up to 90 s until found gives a result for the output
+        /// printed since.
+        /// </summary>
+        private string Await(string[] commands, Func<string, string> found, string failure)
+        {
             var from = Output.Length;
             Send(commands);
-            Send("until " + text);
-            var mark = "> until " + text;
             var end = DateTime.UtcNow.AddSeconds(90);
             while (DateTime.UtcNow < end)
             {
-                var seen = Output.Substring(from);
-                var at = seen.IndexOf(mark);
-                if (at >= 0 && seen.IndexOf("== end ==", at) > 0)
-                {
-                    seen = seen.Substring(at);
-                    Assert.False(seen.Contains("TIMEOUT waiting for"), "Did not see \"" + text + "\". Output:\n" + Output);
-                    return seen.Substring(0, seen.IndexOf("== end =="));
-                }
+                var result = found(Output.Substring(from));
+                if (result != null) return result;
                 if (process.HasExited) { process.WaitForExit(); Assert.Fail("The app ended with " + process.ExitCode + ". Output:\n" + Output); }
                 Thread.Sleep(100);
             }
-            Assert.Fail("No screen after until " + text + ". Output:\n" + Output);
+            Assert.Fail(failure + ". Output:\n" + Output);
             return null;
         }
 
