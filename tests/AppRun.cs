@@ -18,6 +18,7 @@ namespace MeltaNor.Tests
     public sealed class Server : IDisposable
     {
         private readonly List<string> lines = new List<string>();
+        private readonly List<string> addresses = new List<string>();
         private readonly WebApplication web;
 
         /// <param name="changeSeed">Changes a copy of the seed before the server starts.</param>
@@ -35,7 +36,9 @@ namespace MeltaNor.Tests
             web = BackEnd.Create(new[] { "--urls", "http://127.0.0.1:0" }, backEnd);
             web.Use(async (http, next) =>
             {
+                lock (lines) addresses.Add(http.Request.Path + http.Request.QueryString);
                 if (Down) http.Abort();
+                else if (FailOnce != null && http.Request.Path.Value.EndsWith(FailOnce)) { FailOnce = null; http.Response.StatusCode = 503; }
                 else await next();
             });
             web.StartAsync().Wait();
@@ -46,8 +49,12 @@ namespace MeltaNor.Tests
         public string Url { get; }
         /// <summary>While set, every connection is dropped: the back end is unreachable.</summary>
         public bool Down { get; set; }
+        /// <summary>The next call to the method so named gets an error status.</summary>
+        public string FailOnce { get; set; }
         public Func<JObject> State { get; }
         public string Log { get { lock (lines) return string.Join("\n", lines); } }
+        /// <summary>The address of every request, dropped ones included.</summary>
+        public string Addresses { get { lock (lines) return string.Join("\n", addresses); } }
 
         public void Dispose() => web.StopAsync().Wait();
     }

@@ -25,6 +25,16 @@ namespace MeltaNor.Tests
         }
 
         [Fact]
+        public void MemberNameWithBracesStillLoadsTheList()
+        {
+            using var server = new Server(seed => seed["Company"]["RelatedMembers"][0]["Name"] = "Marco {Verdi}");
+            using var app = new AppRun(server);
+            app.Login();
+            var screen = app.Until("row 1: D101", "until Anna Gialli", "row soccorritoriList 1", "tap avantiButton");
+            Assert.Contains("userLabel Label \"(Marco {Verdi})\"", screen);
+        }
+
+        [Fact]
         public void MinimumVersionAboveTheAppsShowsItsPopup()
         {
             using var server = new Server(seed => seed["Configuration"]["APP_MIN_VERSION"] = "20991231");
@@ -49,10 +59,22 @@ namespace MeltaNor.Tests
             Assert.DoesNotContain("D101", screen);
         }
 
+        [Fact]
+        public void ComingBackFromTheHistoryKeepsOneRefreshLoop()
+        {
+            using var server = new Server();
+            using var app = new AppRun(server);
+            app.Login();
+            app.ChooseDriver();
+            app.Until("row 1: D101", "tap STORICO DOSSIER", "wait 15", "back", "wait 20");
+            Assert.Equal(2, server.Log.Split("GetOpenDossiers").Length - 1);
+        }
+
         private static void CloseOnServer(Server server, string code)
         {
             using var http = new System.Net.Http.HttpClient();
-            var token = http.GetStringAsync(server.Url + "/PROD/PublicApi/Login?Username=lbianchi&Password=Soccorso2").Result.Trim('"');
+            var login = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.StringContent("lbianchi"), "Username" }, { new System.Net.Http.StringContent("Soccorso2"), "Password" } };
+            var token = http.PostAsync(server.Url + "/PROD/PublicApi/Login", login).Result.Content.ReadAsStringAsync().Result.Trim('"');
             var dossier = server.Dossier(code);
             dossier["Status"] = "Closed";
             var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, server.Url + "/PROD/PublicApi/UpdateDossierState");
@@ -105,10 +127,21 @@ namespace MeltaNor.Tests
             app.Login();
             app.ChooseDriver();
             app.Claim("D105", "presente");
-            app.Until("Seleziona autista", "tap confirmButton");
+            Assert.DoesNotContain("D105", app.Until("row 3: D103", "tap confirmButton"));
             var dossier = server.Dossier("D105");
             Assert.Equal(("Closed", true), ((string)dossier["Status"], (bool)dossier["VehicleFounded"]));
             Assert.Equal("Close", Assert.Single(LocalRow.All(app.Data)).Status);
+        }
+
+        [Fact]
+        public void MissingClaimTextLeavesTheAppRunning()
+        {
+            using var server = new Server(seed => ((JObject)seed["Translations"]).Remove("SelectDossier_Dialog_text"));
+            using var app = new AppRun(server);
+            app.Login();
+            app.ChooseDriver();
+            Assert.Contains("== Dossiers ==", app.Until("dossiersList", "row dossiersList 1", "tap avantiButton"));
+            Assert.DoesNotContain("UNHANDLED", app.Output);
         }
 
         [Fact]

@@ -35,6 +35,17 @@ namespace MeltaNor.Tests
                 Assert.Contains(call, server.Log);
             var token = File.ReadAllText(Path.Combine(app.Data, "pushtoken.txt"));
             Assert.Equal(token, (string)server.State()["PROD"]["Receivers"][Steps.UserGuid]);
+            Assert.DoesNotContain("Soccorso1", server.Addresses);
+        }
+
+        [Fact]
+        public void AnErrorStatusOnTheFirstAttemptIsRetried()
+        {
+            using var server = new Server();
+            using var app = new AppRun(server);
+            server.FailOnce = "GetEndPoint";
+            app.Login();
+            Assert.Equal(2, server.Addresses.Split("GetEndPoint").Length - 1);
         }
 
         [Fact]
@@ -80,6 +91,24 @@ namespace MeltaNor.Tests
             using var second = new AppRun(server, data);
             second.Until("Anna Gialli");
             Assert.Equal(2, server.Log.Split("PROD Login mrossi: token issued").Length - 1);
+        }
+
+        [Fact]
+        public void SavedCredentialsThatNoLongerWorkShowTheFormAgain()
+        {
+            string data;
+            using (var server = new Server())
+            using (var first = new AppRun(server))
+            {
+                first.Login();
+                data = first.Data;
+            }
+            using var changed = new Server(seed => seed["Users"][0]["Password"] = "Cambiata1");
+            using var app = new AppRun(changed, data);
+            app.WaitFor("TOAST Check username and password");
+            var screen = app.Until("loginButton");
+            Assert.Contains("usernameEntry Entry [Username] \"mrossi\"", screen);
+            Assert.Contains("passwordEntry Entry", screen);
         }
 
         [Fact]

@@ -90,6 +90,25 @@ namespace MeltaNor.Tests
         }
 
         [Fact]
+        public void AFailedChunkKeepsTheCaseFileForResending()
+        {
+            using var server = new Server();
+            using var app = new AppRun(server);
+            app.ToStep2();
+            app.FillRequired();
+            app.Until("Foto documento", "tap PicturesOptionsImage");
+            app.WaitFor("CAMERA open", "tap Foto documento");
+            app.Until("avantiButton Button \"Invia\"\n", "photo " + app.Picture("documento"));
+            app.Until("Inviare il dossier?", "tap avantiButton");
+            server.FailOnce = "UploadDossierFiles";
+            app.Until("row 1: D101", "tap confirmButton");
+            Assert.Equal(1, server.Log.Split("UploadDossierFiles").Length - 1);
+            Assert.Equal("InWorking", (string)server.Dossier("D102")["Status"]);
+            var row = Assert.Single(LocalRow.All(app.Data));
+            Assert.Equal(("Pending", true), (row.Status, row.TriedToSend));
+        }
+
+        [Fact]
         public void CancelResetsTheCaseFile()
         {
             using var server = new Server();

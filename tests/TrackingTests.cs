@@ -40,6 +40,24 @@ namespace MeltaNor.Tests
         }
 
         [Fact]
+        public void AFailedStartIsSentWithTheNextPosition()
+        {
+            using var server = new Server();
+            using var app = new AppRun(server);
+            StartTracking(app, "D103");
+            server.Down = true;
+            app.Send("gps 45.4642 9.19");
+            Steps.Eventually(() => server.Addresses.Contains("LogGPSTracking"));
+            app.Until("arrivedButton", "wait 1");
+            server.Down = false;
+            app.Send("gps 45.47 9.2");
+            Steps.Eventually(() => Events(server).Length == 1);
+            app.Send("gps 45.48 9.21");
+            Steps.Eventually(() => Events(server).Length == 2);
+            Assert.Equal(new[] { "STARTED", "RUNNING" }, Events(server));
+        }
+
+        [Fact]
         public void VehicleNotFoundCancelsAndClosesTheCaseFile()
         {
             using var server = new Server();

@@ -16,6 +16,7 @@ namespace MeltaNor.Pages
     public partial class ActiveUsers
     {
         private List<RelatedMember> members;
+        private bool resendTimerStarted;
 
         /// <summary>
         /// init component for active users
@@ -333,8 +334,10 @@ namespace MeltaNor.Pages
                 await System.Threading.Tasks.Task.Run(() =>
                 {
                     // The timer fires every three minutes. Returning repeat keeps it running, and
-                    // returning false ends it. Each call to this method adds one more timer to the
-                    // ones already running.
+                    // returning false ends it. Only the first tap on this page starts it; a later
+                    // one, after coming back here, leaves that timer running alone.
+                    if (resendTimerStarted) return;
+                    resendTimerStarted = true;
                     Device.StartTimer(TimeSpan.FromMinutes(3), () =>
                     {
 

@@ -113,7 +113,7 @@ namespace MeltaNor.Pages
                     Session.DossierFilesStep1 = JsonConvert.DeserializeObject<List<DossierImage>>(DossierTable.DossierImageDataEntryStep1);
                     // One saved photo per side, so the step resumes at count + 1. Four saved
                     // photos give 5, the completed state. More than four falls to default, which
-                    // resets the saved list.
+                    // resets the saved and the loaded list.
                     _stepScattaFoto = Session.DossierFilesStep1.Count + 1;
                 }
 
@@ -154,9 +154,11 @@ namespace MeltaNor.Pages
                         ValidateDataEntry();
                         break;
                     // Any count outside 0 to 4 photos is treated as unusable. The step restarts at
-                    // 1 and the stored JSON is cleared, so the next Backup starts clean.
+                    // 1 and the loaded list and the stored JSON are cleared, so the page and the
+                    // next Backup start clean.
                     default:
                         _stepScattaFoto = 1;
+                        Session.DossierFilesStep1 = new List<DossierImage>();
                         DossierTable.DossierImageDataEntryStep1 = string.Empty;
                         SqliteServices.GetInstance.InsertDossier(DossierTable);
                         break;
@@ -560,6 +562,7 @@ namespace MeltaNor.Pages
                 else
                 {
                     annullaButton.IsEnabled = true;
+                    ValidateDataEntry();
                     mainContainer.IsVisible = true;
                     layoutIndicator.IsVisible = false;
                     DependencyService.Get<IGetToast>().GetToast("Errore, riprova", "");

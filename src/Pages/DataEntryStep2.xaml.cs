@@ -857,16 +857,16 @@ namespace MeltaNor.Pages
             {
                 var requiredPhotoFound = false;
 
-                // A required photo counts as taken when any step 2 image name contains its prefix.
-                // A prefix that is a substring of another prefix is therefore satisfied by the
-                // other photo.
+                // A required photo counts as taken when any step 2 image name starts with the
+                // dossier Guid and its prefix. A prefix that begins another prefix is therefore
+                // satisfied by the other photo.
                 var requiredPhotos = Session.CurrentDossier.RelatedOptions.Where(opt =>
                     opt.TypeName == "[Foto]" && opt.OptionImageIsRequired);
 
                 foreach (var requiredPhoto in requiredPhotos)
                 {
                     if (Session.DossierFilesStep2 == null ||
-                        !Session.DossierFilesStep2.Any(df => df.Name.Contains(requiredPhoto.OptionImageImagePrefix)))
+                        !Session.DossierFilesStep2.Any(df => df.Name.StartsWith(Session.CurrentDossier.Guid + "_" + requiredPhoto.OptionImageImagePrefix)))
                     {
                         if (!requiredPhotoFound)
                         {
@@ -1141,7 +1141,7 @@ namespace MeltaNor.Pages
                     dossier.DossierContent = JsonConvert.SerializeObject(Session.CurrentDossier);
                     SqliteServices.GetInstance.InsertDossier(dossier);
 
-                    var fileSended = false;
+                    var fileSended = true;
 
                     foreach (var chunkOfImages in dossierFilesChunked)
                     {
@@ -1153,11 +1153,10 @@ namespace MeltaNor.Pages
                             Log.AddErrorEntry(
                                 $"Foto inviate, numero: {chunkOfImages.Count}/{dossierFilesChunked.Sum(x => x.Count)} - result: {result.Success}",
                                 "DataEntryStep2", false, "INFO");
-                            // Only the result of the last chunk is kept, so an earlier chunk that
-                            // returns Success false does not stop the dossier info update as long
-                            // as the last chunk succeeds. With no images at all this stays false,
-                            // and the info update is never sent.
-                            fileSended = result.Success;
+                            // One chunk that returns Success false stops the dossier info update,
+                            // and the dossier stays for the background re-send. With no images at
+                            // all this stays true, and the info update is sent.
+                            fileSended &= result.Success;
                         }
                         catch (Exception ex)
                         {

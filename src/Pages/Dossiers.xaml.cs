@@ -14,6 +14,7 @@ namespace MeltaNor.Pages
     public partial class Dossiers : ContentPage
     {
         private bool _keepPolling;
+        private int _pollingLoop;
         private List<DossierObj> dossierItems;
 
         public Dossiers()
@@ -25,7 +26,7 @@ namespace MeltaNor.Pages
                 NavigationPage.SetHasNavigationBar(this, false);
                 imgLogo.Source = ImageSource.FromResource("MeltaNor.Images.Logo_" + Session.LoggedUser.CultureSuffix + ".png");
                 versionLabel.Text = String.Format("v. {0}.{1}", 3, 14);
-                userLabel.Text = "(" + String.Format(Session.CurrentRelatedMember?.Name) + ")";
+                userLabel.Text = "(" + Session.CurrentRelatedMember?.Name + ")";
                 this.Appearing += Dossiers_Appearing;
                 this.BindingContext = Session.Translations;
 
@@ -43,7 +44,7 @@ namespace MeltaNor.Pages
             {
                 await ServiceManager.UpdateUserExtendedInfo(Session.Token);
                 _keepPolling = true;
-                RetrieveDossiers();
+                RetrieveDossiers(++_pollingLoop);
                 dossiersList.SelectedItem = null;
                 avantiButton.IsEnabled = false;
                 logoutButton.IsEnabled = true;
@@ -58,15 +59,16 @@ namespace MeltaNor.Pages
 
         /// <summary>
         /// Polls the open-case list every 30 seconds for as long as _keepPolling stays true. Each
-        /// Appearing sets the flag and calls this again. Claiming a case clears the flag, and the
+        /// Appearing sets the flag and calls this again with a new loop number, and an earlier
+        /// loop ends when it wakes, so only one loop runs. Claiming a case clears the flag, and the
         /// loop then ends after its current fetch, because the delay is skipped once the flag is
         /// false.
         /// </summary>
-        private async void RetrieveDossiers()
+        private async void RetrieveDossiers(int loop)
         {
             try
             {
-                while (_keepPolling)
+                while (_keepPolling && loop == _pollingLoop)
                 {
                     await GeoOpenDossierList();
                     if (_keepPolling)
@@ -264,8 +266,6 @@ namespace MeltaNor.Pages
             catch (Exception ex)
             {
                 Log.AddErrorEntry(ex, "Dossiers - OnAvantiClicked");
-
-                throw;
             }
         }
 
@@ -420,6 +420,9 @@ namespace MeltaNor.Pages
                                 SqliteServices.GetInstance.InsertDossier(dossier);
                                 Session.RemoveCurrentDossier();
 
+                                // A fresh list page is pushed before this one is removed, as when
+                                // the vehicle is not present.
+                                await Navigation.PushAsync(new Dossiers(), false);
                                 Navigation.RemovePage(this);
                             }
                             else
@@ -485,6 +488,10 @@ namespace MeltaNor.Pages
                 string message = Session.Translations != null && Session.Translations.ContainsKey("App_Connection_Problem") ? Session.Translations["App_Connection_Problem"] : "Connection error: please try again.";
                 await DisplayAlert("", message, "Ok");
                 await Navigation.PushPopupAsync(sender as PopupDialog, true);
+            }
+            finally
+            {
+                loadingPannel.IsRunning = false;
             }
         }
 

@@ -80,11 +80,11 @@ namespace MeltaNor.Pages {
                 global::Xamarin.Forms.MessagingCenter.Send<object>(this, "GPS_LOCATION_START_REGISTRATION");
                 global::Xamarin.Forms.MessagingCenter.Subscribe(this, "SEND_GPS_LOCATION_REGISTRATION", async delegate (object sender, MeltaNor.Model.PositionCustom args) {
                     await global::Xamarin.Forms.Device.InvokeOnMainThreadAsync(async delegate {
-                        this.imgTrackingConnecting.IsVisible = true;
                         if (args == null)
                         {
                             return;
                         }
+                        this.imgTrackingConnecting.IsVisible = true;
                         this.lastPosition = args;
                         this.arrivedButton.IsEnabled = true;
                         try
@@ -108,9 +108,9 @@ namespace MeltaNor.Pages {
                         }
                         if (this.firstTrack)
                         {
-                            this.firstTrack = false;
                             if ((await this.StorePosition(lastPosition, "STARTED")).Success)
                             {
+                                this.firstTrack = false;
                                 this.alreadySendStartedEvent = true;
                             }
                         }
@@ -267,6 +267,7 @@ namespace MeltaNor.Pages {
                             await MeltaNor.Services.ServiceManager.UpdateDossierInfoAsync(Services.Session.Token, Services.Session.CurrentDossier);
 
                             MessagingCenter.Unsubscribe<object, MeltaNor.Model.PositionCustom>(this, "SEND_GPS_LOCATION_REGISTRATION");
+                            Xamarin.Essentials.Connectivity.ConnectivityChanged -= this.OnConnectivityChanged;
                             dossier = MeltaNor.Services.SqliteServices.GetInstance.GetDossier(MeltaNor.Services.Session.CurrentDossier.CodeAndCarLicense);
                             dossier.Page = "DataEntryStep1";
                             MeltaNor.Services.SqliteServices.GetInstance.InsertDossier(dossier);
@@ -288,6 +289,7 @@ namespace MeltaNor.Pages {
                                 dossier.Status = "Close";
                                 MeltaNor.Services.SqliteServices.GetInstance.InsertDossier(dossier);
                                 MessagingCenter.Unsubscribe<object, MeltaNor.Model.PositionCustom>(this, "SEND_GPS_LOCATION_REGISTRATION");
+                                Xamarin.Essentials.Connectivity.ConnectivityChanged -= this.OnConnectivityChanged;
                                 Navigation.InsertPageBefore(new Dossiers(), this);
                                 MeltaNor.Services.Log.AddErrorEntry("Dossier chiuso (TRK) - FeaturesRequested: " + MeltaNor.Services.Session.CurrentDossier.FeaturesRequested, "GpsLocatorTracking", false, "INFO");
                                 MeltaNor.Services.Session.RemoveCurrentDossier();
@@ -318,6 +320,7 @@ namespace MeltaNor.Pages {
                             dossier.Status = "Close";
                             MeltaNor.Services.SqliteServices.GetInstance.InsertDossier(dossier);
                             MessagingCenter.Unsubscribe<object, MeltaNor.Model.PositionCustom>(this, "SEND_GPS_LOCATION_REGISTRATION");
+                            Xamarin.Essentials.Connectivity.ConnectivityChanged -= this.OnConnectivityChanged;
                             Navigation.InsertPageBefore(new Dossiers(), this);
                             MeltaNor.Services.Log.AddErrorEntry("Dossier chiuso per veicolo non trovato", "GpsLocatorTracking", false, "INFO");
                             MeltaNor.Services.Session.RemoveCurrentDossier();

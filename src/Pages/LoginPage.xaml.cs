@@ -69,8 +69,8 @@ namespace MeltaNor.Pages
                 passwordEntry.Text = await SecureStorage.GetAsync("Password");
                 if (!string.IsNullOrWhiteSpace(usernameEntry.Text) && !string.IsNullOrWhiteSpace(passwordEntry.Text))
                 {
-                    // Hides the form while the saved credentials are tried. The form comes back on
-                    // connectivity failure, but not when the token or profile request fails.
+                    // Hides the form while the saved credentials are tried. The form comes back
+                    // when the login ends, whatever its result.
                     SetLoginVisibility(false);
                     // Not awaited, so the constructor returns and the page can render while the
                     // login runs.
@@ -114,6 +114,8 @@ namespace MeltaNor.Pages
         {
             try
             {
+                // Disabled before the prompts, so a second tap cannot start another login.
+                loginButton.IsEnabled = false;
                 // The result is discarded; a denied permission does not stop the login. The
                 // prompts still come first, before the connectivity check.
                 await PermissionsAync();
@@ -126,10 +128,10 @@ namespace MeltaNor.Pages
                         ? Session.Translations["App_Connection_Problem"]
                         : "Check your internet connection";
                     SetLoginVisibility(true);
+                    loginButton.IsEnabled = true;
                     return;
                 }
 
-                loginButton.IsEnabled = false;
                 loadingPanel.IsRunning = true;
 
                 var username = usernameEntry.Text.Trim();
@@ -201,8 +203,9 @@ namespace MeltaNor.Pages
                 }
                 finally
                 {
-                    // Runs after both success and failure, so the button is re-enabled and the
-                    // test colour reset even after navigating away.
+                    // Runs after both success and failure, so the button and the form are shown
+                    // again and the test colour reset even after navigating away.
+                    SetLoginVisibility(true);
                     loadingPanel.IsRunning = false;
                     loginButton.IsEnabled = true;
                     // Undoes the red background that marks the test environment.

@@ -40,7 +40,8 @@ namespace MeltaNor.Services
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
 
                         ServiceConfiguration configuration = null;
 
@@ -78,7 +79,7 @@ namespace MeltaNor.Services
         /// <returns></returns>
         public static async Task<WsResults> GetTokenAsync(string username, string password)
         {
-            var url = $"{Session.EndpointURL}Login?Username={Uri.EscapeDataString(username ?? string.Empty)}&Password={Uri.EscapeDataString(password ?? string.Empty)}";
+            var url = $"{Session.EndpointURL}Login";
 
             try
             {
@@ -86,14 +87,23 @@ namespace MeltaNor.Services
                 {
                     httpClient.Timeout = TimeSpan.FromSeconds(120);
                 
-                    using (var request = new HttpRequestMessage(HttpMethod.Get, url))
+                    using (var request = new HttpRequestMessage(HttpMethod.Post, url))
                     {
                         request.Headers.Add(HeaderKeys.UserAgent.Value, "MobileApp");
+
+                        // The credentials go in the body, so they stay out of the address that
+                        // servers and proxies log.
+                        request.Content = new MultipartFormDataContent
+                        {
+                            {new StringContent(username ?? string.Empty), "Username"},
+                            {new StringContent(password ?? string.Empty), "Password"}
+                        };
 
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
                     
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
@@ -152,7 +162,8 @@ namespace MeltaNor.Services
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
                         
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
@@ -222,7 +233,8 @@ namespace MeltaNor.Services
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
                         
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
@@ -262,7 +274,8 @@ namespace MeltaNor.Services
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
                         
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
@@ -299,6 +312,28 @@ namespace MeltaNor.Services
 
         #region Private Methods
 
+        #region Copy Of
+        /// <summary>
+        /// A new message with the same method, address, headers and body, for each attempt of a
+        /// retry policy: a request message can be sent only once.
+        /// </summary>
+        /// <param name="request">HttpRequestMessage</param>
+        /// <returns>HttpRequestMessage</returns>
+        private static async Task<HttpRequestMessage> CopyOf(HttpRequestMessage request)
+        {
+            var copy = new HttpRequestMessage(request.Method, request.RequestUri);
+            foreach (var header in request.Headers)
+                copy.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            if (request.Content != null)
+            {
+                copy.Content = new ByteArrayContent(await request.Content.ReadAsByteArrayAsync());
+                foreach (var header in request.Content.Headers)
+                    copy.Content.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            }
+            return copy;
+        }
+        #endregion
+
         #region Get Data Async
         /// <summary>
         /// Get  Data Async
@@ -323,7 +358,8 @@ namespace MeltaNor.Services
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
                         
                         var item = response.StatusCode == HttpStatusCode.OK ?  JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync()) : default(T);
 
@@ -410,7 +446,8 @@ namespace MeltaNor.Services
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
                         
                         return response.StatusCode == HttpStatusCode.OK;
                     }
@@ -457,7 +494,8 @@ namespace MeltaNor.Services
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
                         
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
@@ -580,7 +618,8 @@ namespace MeltaNor.Services
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
                         
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
@@ -644,7 +683,8 @@ namespace MeltaNor.Services
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
                         
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
@@ -708,7 +748,8 @@ namespace MeltaNor.Services
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
                         
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
@@ -772,7 +813,8 @@ namespace MeltaNor.Services
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
                         
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
@@ -836,7 +878,8 @@ namespace MeltaNor.Services
                         using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
                         
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
@@ -898,10 +941,11 @@ namespace MeltaNor.Services
 
                         request.Content = content;
 
-                        var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
+                        using var response = await Policy.HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                             .WaitAndRetryAsync(3, i => TimeSpan.FromSeconds(2), (result, timeSpan, retryCount, context) =>
                             {
-                            }).ExecuteAsync(() => httpClient.SendAsync(request));
+                                result.Result?.Dispose();
+                            }).ExecuteAsync(async () => await httpClient.SendAsync(await CopyOf(request)));
 
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
@@ -921,9 +965,9 @@ namespace MeltaNor.Services
                     }
                 }
             }
-			catch (Exception ex)
+			catch (Exception)
             {
-                return ex.Message;
+                return "";
             }
         }
         #endregion

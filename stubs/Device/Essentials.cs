@@ -18,11 +18,15 @@ namespace Xamarin.Essentials
             ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(FilePath))
             : new Dictionary<string, string>();
 
-        public static Task<string> GetAsync(string key)
+        /// <summary>
+        /// Reads off the UI thread, as a phone's key store does, so the page has come on screen
+        /// before the value arrives.
+        /// </summary>
+        public static Task<string> GetAsync(string key) => Task.Run(() =>
         {
             lock (typeof(SecureStorage))
-                return Task.FromResult(Load().TryGetValue(key, out var value) ? value : null);
-        }
+                return Load().TryGetValue(key, out var value) ? value : null;
+        });
 
         public static Task SetAsync(string key, string value)
         {

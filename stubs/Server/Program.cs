@@ -101,10 +101,11 @@ namespace MeltaNor.Server
                 var state = Environment(environment);
                 if (method == "Login")
                 {
-                    var user = state["Users"].FirstOrDefault(u => (string)u["Username"] == http.Request.Query["Username"] && (string)u["Password"] == http.Request.Query["Password"]);
+                    string username = form?["Username"].ToString(), password = form?["Password"].ToString();
+                    var user = state["Users"].FirstOrDefault(u => (string)u["Username"] == username && (string)u["Password"] == password);
                     if (user == null)
                     {
-                        print($"{environment} Login {http.Request.Query["Username"]}: refused");
+                        print($"{environment} Login {username}: refused");
                         return Results.Unauthorized();
                     }
                     var token = Guid.NewGuid().ToString("N");
