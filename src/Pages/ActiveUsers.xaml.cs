@@ -34,7 +34,7 @@ namespace MeltaNor.Pages
                 imgLogo.Source = ImageSource.FromResource("MeltaNor.Images.Logo_" + Session.LoggedUser.CultureSuffix + ".png");
 
                 //ver info
-                versionLabel.Text = string.Format("v. {0}.{1}", 3, 14);
+                versionLabel.Text = string.Format("v. {0}.{1}", Session.MAJOR_VERSION, Session.MINOR_VERSION);
 
                 //get configuration
                 GetConfiguration();
@@ -137,7 +137,7 @@ namespace MeltaNor.Pages
 
                 // The warning popup appears when the server minimum is above the number built into
                 // this app. There is no cancel button, so OK is the only way out.
-                if (20201222 < Session.APP_MIN_VERSION_REQUIRED)
+                if (Session.APP_CURRENT_VERSION < Session.APP_MIN_VERSION_REQUIRED)
                 {
                     // Impostazioni popup
                     PopupDialog popupAppObsolete = new PopupDialog(

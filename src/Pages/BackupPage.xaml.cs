@@ -36,7 +36,7 @@ namespace MeltaNor.Pages
                 this.InitializeComponent();
                 NavigationPage.SetHasNavigationBar(this, false);
                 imgLogo.Source = ImageSource.FromResource("MeltaNor.Images.Logo_it.png");
-                this.versionLabel.Text = string.Format("v. {0}.{1}", 3, 14);
+                this.versionLabel.Text = string.Format("v. {0}.{1}", Session.MAJOR_VERSION, Session.MINOR_VERSION);
                 // Old dossiers are removed before both lists are loaded, so neither list shows
                 // them. Both lists are read only once, when the page is built.
                 SqliteServices.GetInstance.RemoveOldDossiers();

@@ -25,7 +25,7 @@ namespace MeltaNor.Pages
 
                 NavigationPage.SetHasNavigationBar(this, false);
                 imgLogo.Source = ImageSource.FromResource("MeltaNor.Images.Logo_" + Session.LoggedUser.CultureSuffix + ".png");
-                versionLabel.Text = String.Format("v. {0}.{1}", 3, 14);
+                versionLabel.Text = String.Format("v. {0}.{1}", Session.MAJOR_VERSION, Session.MINOR_VERSION);
                 userLabel.Text = "(" + Session.CurrentRelatedMember?.Name + ")";
                 this.Appearing += Dossiers_Appearing;
                 this.BindingContext = Session.Translations;
@@ -184,7 +184,7 @@ namespace MeltaNor.Pages
         }
 
         /// <summary>
-        /// Only the first button (index 0, "yes") logs out. Any other choice leaves the session and
+        /// Only the first button ("yes") logs out. Any other choice leaves the session and
         /// page as they are.
         /// </summary>
         private async void PopupCancel_PopupClicked(object sender, PopupClickEventArgs e)
@@ -192,7 +192,7 @@ namespace MeltaNor.Pages
             try
             {
                 // Yes
-                if (e.Selected == 0)
+                if (e.Selected == PopupClickEventArgs.YesNo.Yes)
                 {
                     avantiButton.IsEnabled = false;
                     Session.ClearSession();
@@ -279,7 +279,7 @@ namespace MeltaNor.Pages
             try
             {
                 // Yes
-                if (e.Selected == 0)
+                if (e.Selected == PopupClickEventArgs.YesNo.Yes)
                 {
                     loadingPannel.IsRunning = true;
                     Session.CurrentDossier.AssignedTo = Session.CurrentRelatedMember.Name;
@@ -349,7 +349,7 @@ namespace MeltaNor.Pages
             try
             {
                 // Yes
-                if (e.Selected == 0)
+                if (e.Selected == PopupClickEventArgs.YesNo.Yes)
                 {
                     Session.IsGpsTrackingEnabled = true;
                     await Navigation.PushAsync(new GpsLocatorTracking(true), false);
@@ -376,7 +376,7 @@ namespace MeltaNor.Pages
             try
             {
                 // Yes
-                if (e.Selected == 0)
+                if (e.Selected == PopupClickEventArgs.YesNo.Yes)
                 {
                     loadingPannel.IsRunning = true;
                     Session.CurrentDossier.VehicleFounded = true;

@@ -28,7 +28,7 @@ namespace MeltaNor.Pages {
                 this.alreadySendStartedEvent = !this.firstTrack;
                 global::Xamarin.Forms.NavigationPage.SetHasNavigationBar(this, false);
                 this.imgLogo.Source = global::Xamarin.Forms.ImageSource.FromResource(("MeltaNor.Images.Logo_" + MeltaNor.Services.Session.LoggedUser.CultureSuffix + ".png"));
-                this.versionLabel.Text = string.Format("v. {0}.{1}", 3, 14);
+                this.versionLabel.Text = string.Format("v. {0}.{1}", MeltaNor.Services.Session.MAJOR_VERSION, MeltaNor.Services.Session.MINOR_VERSION);
                 this.lbDossierCarlicense.Text = MeltaNor.Services.Session.CurrentDossier.CodeAndCarLicense;
                 this.lbWarning.Text = "In questo dossier è previsto:";
                 this.labelTracking.Text = "Tracking";

@@ -29,8 +29,8 @@ namespace MeltaNor.Pages
 
                 NavigationPage.SetHasNavigationBar(this, false);
 
-                // The version text is built from fixed numbers, giving "v. 3.14".
-                versionLabel.Text = string.Format("v. {0}.{1}", 3, 14);
+                // The version text is built from the session's version numbers, giving "v. 3.14".
+                versionLabel.Text = string.Format("v. {0}.{1}", Session.MAJOR_VERSION, Session.MINOR_VERSION);
                 imgLogo.Source = ImageSource.FromResource("MeltaNor.Images.logo_standard.png");
                 GetAccountSettings();
                 Appearing += LoginPage_Appearing;

@@ -18,8 +18,8 @@ namespace MeltaNor.Services
             {
                 LogAppObj log = new LogAppObj();
                 System.Reflection.AssemblyName assemblyName = new System.Reflection.AssemblyName(System.Reflection.IntrospectionExtensions.GetTypeInfo(typeof(App)).Assembly.FullName);
-                log.AppCountry = "ITALY";
-                log.AppVersion = String.Format("{0} - {1}", 20201222.ToString(), assemblyName.Version);
+                log.AppCountry = Session.APP_COUNTRY;
+                log.AppVersion = String.Format("{0} - {1}", Session.APP_CURRENT_VERSION.ToString(), assemblyName.Version);
                 log.DriverName = Session.CurrentRelatedMember != null ? Session.CurrentRelatedMember.Name : "NOT_SELECTED";
                 log.DossierCode = Session.CurrentDossier != null ? Session.CurrentDossier.Code : "NOT_SELECTED";
                 log.Section = methodName;
@@ -55,8 +55,8 @@ namespace MeltaNor.Services
                     {
                         LogAppObj log = new LogAppObj();
                         System.Reflection.AssemblyName assemblyName = new System.Reflection.AssemblyName(System.Reflection.IntrospectionExtensions.GetTypeInfo(typeof(App)).Assembly.FullName);
-                        log.AppCountry = "ITALY";
-                        log.AppVersion = String.Format("{0} - {1}", 20201222.ToString(), assemblyName.Version);
+                        log.AppCountry = Session.APP_COUNTRY;
+                        log.AppVersion = String.Format("{0} - {1}", Session.APP_CURRENT_VERSION.ToString(), assemblyName.Version);
                         log.DriverName = Session.CurrentRelatedMember != null ? Session.CurrentRelatedMember.Name : "NOT_SELECTED";
                         log.DossierCode = Session.CurrentDossier != null ? Session.CurrentDossier.Code : "NOT_SELECTED";
                         log.Section = methodName;
@@ -91,8 +91,8 @@ namespace MeltaNor.Services
             {
                 LogAppObj log = new LogAppObj();
                 System.Reflection.AssemblyName assemblyName = new System.Reflection.AssemblyName(System.Reflection.IntrospectionExtensions.GetTypeInfo(typeof(App)).Assembly.FullName);
-                log.AppCountry = "ITALY";
-                log.AppVersion = String.Format("{0} - {1}", 20201222.ToString(), assemblyName.Version);
+                log.AppCountry = Session.APP_COUNTRY;
+                log.AppVersion = String.Format("{0} - {1}", Session.APP_CURRENT_VERSION.ToString(), assemblyName.Version);
                 log.DriverName = Session.CurrentRelatedMember != null ? Session.CurrentRelatedMember.Name : "NOT_SELECTED";
                 log.DossierCode = Session.CurrentDossier != null ? Session.CurrentDossier.Code : "NOT_SELECTED";
                 log.Section = methodName;
