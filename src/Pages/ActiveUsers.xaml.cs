@@ -487,7 +487,7 @@ namespace MeltaNor.Pages
                 DossierTable restoredDossier = SqliteServices.GetInstance.GetLastDossier();
                 Session.CurrentDossier = JsonConvert.DeserializeObject<DossierObj>(restoredDossier.DossierContent);
 
-                Page pageDossier = new Page();
+                Page pageDossier;
                 // The stored page name picks the page to reopen. Any other value falls back to
                 // Dossiers.
                 if (restoredDossier.Page.Equals("GpsLocatorTracking"))

@@ -133,48 +133,48 @@ namespace MeltaNor.Pages
                     return;
                 // Restoring stops unless camera, storage and location permissions are all granted
                 // and location is turned on, because the resumed steps depend on them.
-                if (!await PermissionsAync())
+                if (!await PermissionsAsync())
                     return;
                 Session.CurrentDossier = JsonConvert.DeserializeObject<DossierObj>(dossier.DossierContent);
-                var tmp = new Page();
+                Page pageDossier;
                 // The saved page name is compared by exact, case-sensitive text. Any other name
                 // falls back to Dossiers, and the option checks below may refine it.
                 if (dossier.Page.Equals("GpsLocatorTracking"))
                 {
-                    tmp = new GpsLocatorTracking(true);
+                    pageDossier = new GpsLocatorTracking(true);
                 }
                 else if (dossier.Page.Equals("DataEntryStep1"))
                 {
-                    tmp = new DataEntryStep1();
+                    pageDossier = new DataEntryStep1();
                 }
                 else if (dossier.Page.Equals("DataEntryStep2"))
                 {
-                    tmp = new DataEntryStep2();
+                    pageDossier = new DataEntryStep2();
                 }
                 else
                 {
-                    tmp = new Dossiers();
+                    pageDossier = new Dossiers();
                 }
                 // With no saved step, a dossier that has the [GPS] option and requests TRK resumes
                 // at tracking. The tracking check runs first, so it wins over the photo check that
                 // follows.
-                if (tmp is Dossiers)
+                if (pageDossier is Dossiers)
                 {
                     if (Session.CurrentDossier.RelatedOptions.Find(o => o.TypeName == "[GPS]") != null && Session.CurrentDossier.FeaturesRequested.Contains("TRK"))
-                        tmp = new GpsLocatorTracking(true);
+                        pageDossier = new GpsLocatorTracking(true);
                 }
                 // This check only applies if the GPS rule did not already pick tracking. A dossier
                 // with the [Foto-Dossier] option that requests FOTO resumes at the first data
                 // entry step.
-                if (tmp is Dossiers)
+                if (pageDossier is Dossiers)
                 {
                     if (Session.CurrentDossier.RelatedOptions.Find(o => o.TypeName == "[Foto-Dossier]") != null && Session.CurrentDossier.FeaturesRequested.Contains("FOTO"))
-                        tmp = new DataEntryStep1();
+                        pageDossier = new DataEntryStep1();
                 }
                 Log.AddErrorEntry("Dossier ripristinato", "BackupPage", false, "INFO");
                 // The resumed page is inserted below this one before this page is popped. Back
                 // navigation from the restored step then skips the backup list.
-                Navigation.InsertPageBefore(tmp, this);
+                Navigation.InsertPageBefore(pageDossier, this);
                 await Navigation.PopAsync();
             }
             catch (Exception ex)
@@ -183,7 +183,7 @@ namespace MeltaNor.Pages
             }
         }
 
-        async Task<bool> PermissionsAync()
+        async Task<bool> PermissionsAsync()
         {
             bool ok = true;
             try
@@ -240,7 +240,7 @@ namespace MeltaNor.Pages
             catch (Exception ex)
             {
                 // Any exception is treated as a denial, so the restore does not go ahead.
-                Log.AddErrorEntry(ex, "BackupPage - PermissionsAync");
+                Log.AddErrorEntry(ex, "BackupPage - PermissionsAsync");
                 return false;
             }
         }

@@ -103,14 +103,14 @@ namespace MeltaNor.Pages
         // Restore Data After Donwload or Exit
         private void Backup()
         {
-            var DossierTable = new DossierTable();
+            var dossierTable = new DossierTable();
 
             try
             {
-                DossierTable = SqliteServices.GetInstance.GetDossier(Session.CurrentDossier.CodeAndCarLicense);
-                if (!string.IsNullOrEmpty(DossierTable.DossierImageDataEntryStep1))
+                dossierTable = SqliteServices.GetInstance.GetDossier(Session.CurrentDossier.CodeAndCarLicense);
+                if (!string.IsNullOrEmpty(dossierTable.DossierImageDataEntryStep1))
                 {
-                    Session.DossierFilesStep1 = JsonConvert.DeserializeObject<List<DossierImage>>(DossierTable.DossierImageDataEntryStep1);
+                    Session.DossierFilesStep1 = JsonConvert.DeserializeObject<List<DossierImage>>(dossierTable.DossierImageDataEntryStep1);
                     // One saved photo per side, so the step resumes at count + 1. Four saved
                     // photos give 5, the completed state. More than four falls to default, which
                     // resets the saved and the loaded list.
@@ -159,8 +159,8 @@ namespace MeltaNor.Pages
                     default:
                         _stepScattaFoto = 1;
                         Session.DossierFilesStep1 = new List<DossierImage>();
-                        DossierTable.DossierImageDataEntryStep1 = string.Empty;
-                        SqliteServices.GetInstance.InsertDossier(DossierTable);
+                        dossierTable.DossierImageDataEntryStep1 = string.Empty;
+                        SqliteServices.GetInstance.InsertDossier(dossierTable);
                         break;
                 }
             }
@@ -412,23 +412,23 @@ namespace MeltaNor.Pages
                 // Rewinds the stream before the plate service reads it, in case it was already
                 // read.
                 photoStream.Position = 0;
-                var PLATE = await ServiceManager.RecognizeCarPlate(Convert.ToBase64String(PictureHelper.StreamToArray(photoStream)));
+                var plate = await ServiceManager.RecognizeCarPlate(Convert.ToBase64String(PictureHelper.StreamToArray(photoStream)));
 
                 // The recognised plate is kept only when its length matches the dossier plate,
                 // even if the characters differ.
-                if (PLATE.Length == Session.CurrentDossier.CarLicense.Length)
+                if (plate.Length == Session.CurrentDossier.CarLicense.Length)
                 {
-                    Session.ALPRCarLicense = PLATE;
+                    Session.ALPRCarLicense = plate;
                 }
 
                 // Only an exact, case-sensitive match marks the plate as valid and stores it as
                 // detected.
-                if (Session.CurrentDossier.CarLicense != PLATE)
+                if (Session.CurrentDossier.CarLicense != plate)
                     return;
 
                 _targaValida = true;
 
-                Session.CurrentDossier.CarLicenseDetected = PLATE;
+                Session.CurrentDossier.CarLicenseDetected = plate;
 
                 var dossierDataEntry2 = SqliteServices.GetInstance.GetDossier(Session.CurrentDossier.CodeAndCarLicense);
                 dossierDataEntry2.DossierContent = JsonConvert.SerializeObject(Session.CurrentDossier);

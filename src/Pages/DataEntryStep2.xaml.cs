@@ -433,15 +433,15 @@ namespace MeltaNor.Pages
                             {
                                 Entry entry = sender as Entry;
 
-                                string Text = entry.Text;
+                                string text = entry.Text;
                                 // Limits the value to two characters by dropping the last one.
                                 // Setting Text raises TextChanged again, which then saves the
                                 // trimmed value. A null Text throws here, and the empty catch
                                 // skips the save.
-                                if (Text.Length > 2)
+                                if (text.Length > 2)
                                 {
-                                    Text = Text.Remove(Text.Length - 1);
-                                    entry.Text = Text;
+                                    text = text.Remove(text.Length - 1);
+                                    entry.Text = text;
                                 }
 
                                 // Every edit rewrites the whole dossier JSON into SQLite, so
@@ -1297,7 +1297,7 @@ namespace MeltaNor.Pages
             {
                 var entry = this.NoteEntry;
 
-                string Text = entry.Text;
+                string text = entry.Text;
                 // Notes are written to the session dossier and to SQLite on every keystroke.
                 Session.CurrentDossier.Notes = NoteEntry.Text;
 
@@ -1309,10 +1309,10 @@ namespace MeltaNor.Pages
                 // Caps the notes at 400 characters by dropping the last one typed. The save above
                 // runs first with the untrimmed text; resetting Text raises this handler again,
                 // which saves the trimmed value.
-                if (Text.Length > 400)
+                if (text.Length > 400)
                 {
-                    Text = Text.Remove(Text.Length - 1);
-                    entry.Text = Text;
+                    text = text.Remove(text.Length - 1);
+                    entry.Text = text;
                 }
             }
             catch (Exception exception)

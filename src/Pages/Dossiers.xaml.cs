@@ -70,7 +70,7 @@ namespace MeltaNor.Pages
             {
                 while (_keepPolling && loop == _pollingLoop)
                 {
-                    await GeoOpenDossierList();
+                    await GetOpenDossierList();
                     if (_keepPolling)
                     {
                         await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(30));
@@ -88,7 +88,7 @@ namespace MeltaNor.Pages
         /// when that case is still open. Returns false only when an exception was caught and
         /// logged. The spinner is stopped in finally, so it never stays on after a failure.
         /// </summary>
-        private async System.Threading.Tasks.Task<bool> GeoOpenDossierList()
+        private async System.Threading.Tasks.Task<bool> GetOpenDossierList()
         {
             try
             {
@@ -250,7 +250,7 @@ namespace MeltaNor.Pages
                 // The permission check comes after the case is copied into the session but before
                 // the claim dialog. When it fails, the session keeps the copied case, but nothing
                 // is sent to the server.
-                bool everythingIsFine = await PermissionsAync();
+                bool everythingIsFine = await PermissionsAsync();
                 if (!everythingIsFine)
                 {
                     return;
@@ -388,9 +388,9 @@ namespace MeltaNor.Pages
                     dossier.Page = "DataEntryStep1";
                     SqliteServices.GetInstance.InsertDossier(dossier);
 
-                    var updateResposne = await ServiceManager.UpdateDossierInfoAsync(Session.Token, Session.CurrentDossier);
+                    var updateResponse = await ServiceManager.UpdateDossierInfoAsync(Session.Token, Session.CurrentDossier);
 
-                    if (updateResposne.Success)
+                    if (updateResponse.Success)
                     {
                         // Photo capture is needed only when the case has a "[Foto-Dossier]" option
                         // and "FOTO" is among its requested features. Otherwise the case is closed
@@ -501,7 +501,7 @@ namespace MeltaNor.Pages
         /// already granted. The checks do not stop at the first failure, so the operator sees every
         /// alert in one pass. Any exception counts as not granted.
         /// </summary>
-        private async System.Threading.Tasks.Task<bool> PermissionsAync()
+        private async System.Threading.Tasks.Task<bool> PermissionsAsync()
         {
             bool ok = true;
 
@@ -564,7 +564,7 @@ namespace MeltaNor.Pages
             }
             catch (Exception ex)
             {
-                Log.AddErrorEntry(ex, "Dossiers - PermissionsAync");
+                Log.AddErrorEntry(ex, "Dossiers - PermissionsAsync");
                 // These buttons are re-enabled only when an exception occurs. The normal false
                 // result leaves the forward button disabled until another case is tapped.
                 logoutButton.IsEnabled = true;

@@ -89,13 +89,13 @@ namespace MeltaNor.Pages {
                         this.arrivedButton.IsEnabled = true;
                         try
                         {
-                            Xamarin.Essentials.Placemark tmp = System.Linq.Enumerable.FirstOrDefault<Xamarin.Essentials.Placemark>(
+                            Xamarin.Essentials.Placemark placemark = System.Linq.Enumerable.FirstOrDefault<Xamarin.Essentials.Placemark>(
                                 await Xamarin.Essentials.Geocoding.GetPlacemarksAsync(this.lastPosition.Latitude, this.lastPosition.Longitude)
                             );
 
-                            if (tmp != null)
+                            if (placemark != null)
                             {
-                                actualPositionLabel.Text = tmp.Thoroughfare + " - " + tmp.Locality + " (" + tmp.CountryCode + ")";
+                                actualPositionLabel.Text = placemark.Thoroughfare + " - " + placemark.Locality + " (" + placemark.CountryCode + ")";
                             }
                         }
                         catch (System.Exception)
@@ -347,14 +347,14 @@ namespace MeltaNor.Pages {
             }
         }
 
-        async System.Threading.Tasks.Task<MeltaNor.Services.ServiceManager.WsResults> SetArrivedEvent (string v) {
+        async System.Threading.Tasks.Task<MeltaNor.Services.ServiceManager.WsResults> SetArrivedEvent (string eventType) {
             try
             {
                 if (this.alreadySendArrivedEvent || !this.alreadySendStartedEvent || this.lastPosition == null)
                 {
                     return new MeltaNor.Services.ServiceManager.WsResults();
                 }
-                var result = await this.StorePosition(this.lastPosition, v);
+                var result = await this.StorePosition(this.lastPosition, eventType);
                 if (result.Success)
                 {
                     this.alreadySendArrivedEvent = true;

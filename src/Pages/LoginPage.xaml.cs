@@ -84,11 +84,11 @@ namespace MeltaNor.Pages
             }
         }
 
-        private void SetLoginVisibility(bool v)
+        private void SetLoginVisibility(bool visible)
         {
-            usernameEntry.IsVisible = v;
-            passwordEntry.IsVisible = v;
-            Footer.IsVisible = v;
+            usernameEntry.IsVisible = visible;
+            passwordEntry.IsVisible = visible;
+            Footer.IsVisible = visible;
         }
 
         private void OnLoginClicked(object sender, EventArgs e)
@@ -118,7 +118,7 @@ namespace MeltaNor.Pages
                 loginButton.IsEnabled = false;
                 // The result is discarded; a denied permission does not stop the login. The
                 // prompts still come first, before the connectivity check.
-                await PermissionsAync();
+                await PermissionsAsync();
                 // Check Network connectivity
                 if (Connectivity.NetworkAccess != NetworkAccess.Internet)
                 {
@@ -222,7 +222,7 @@ namespace MeltaNor.Pages
         /// Asks for each permission only when it is not already granted. It returns false if any
         /// one is refused or a call throws, but keeps going through the rest after a refusal.
         /// </summary>
-        private async Task<bool> PermissionsAync()
+        private async Task<bool> PermissionsAsync()
         {
             bool ok = true;
             try
@@ -281,7 +281,7 @@ namespace MeltaNor.Pages
             catch (Exception ex)
             {
                 ok = false;
-                Log.AddErrorEntry(ex, "LoginPage - PermissionsAync");
+                Log.AddErrorEntry(ex, "LoginPage - PermissionsAsync");
             }
             return ok;
         }
