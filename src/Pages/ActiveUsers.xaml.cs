@@ -198,7 +198,7 @@ namespace MeltaNor.Pages
                 if (!string.IsNullOrWhiteSpace(userFilter.Text))
                 {
                     soccorritoriList.ItemsSource =
-                        members.FindAll(m => m.Name.IndexOf(userFilter.Text.Trim(), StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+                        members.FindAll(m => m.Name.IndexOf(userFilter.Text.Trim(), StringComparison.OrdinalIgnoreCase) >= 0);
                 }
                 else
                 {

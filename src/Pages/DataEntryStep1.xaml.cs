@@ -248,8 +248,7 @@ namespace MeltaNor.Pages
                 // The progress passed is the fraction reached once this shot is saved, e.g. step 2
                 // gives 0.25 * 2 = 0.5. takePhoto advances _stepScattaFoto itself, so the checks
                 // below see the next step.
-                var content = await takePhoto($"{Session.CurrentDossier.Guid}_{Session.ConfigurationSettings[suffix]}.jpg", 0.25 * _stepScattaFoto);
-                var photoStream = content;
+                var photoStream = await takePhoto($"{Session.CurrentDossier.Guid}_{Session.ConfigurationSettings[suffix]}.jpg", 0.25 * _stepScattaFoto);
 
                 if (photoStream != null)
                 {

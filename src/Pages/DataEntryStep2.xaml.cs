@@ -753,7 +753,7 @@ namespace MeltaNor.Pages
 
                 var mediaFile = await CrossMedia.Current.TakePhotoAsync(new StoreCameraMediaOptions
                 {
-                    Directory = Convert.ToString(Session.ConfigurationSettings["PHOTO_ALBUM_FOLDER"].ToString()),
+                    Directory = Session.ConfigurationSettings["PHOTO_ALBUM_FOLDER"].ToString(),
                     PhotoSize = PhotoSize.Medium, //Grandezza della foto
                     Name = imageName,
                     RotateImage = true,
@@ -1047,8 +1047,6 @@ namespace MeltaNor.Pages
                     if (photoMessageString != String.Empty)
                     {
                         var imageWarningPopup = new PopupDialog(Session.Translations["SelectDossier_Dialog_title"], photoMessageString, String.Empty, true, true, Session.Translations["Dossier_Entry1_button_Forward"], Session.Translations["Dossier_Entry1_button_Cancel"], 120, 120, true);
-                        // Reads Content before the popup is shown; the value itself is not used.
-                        var nothing = imageWarningPopup.Content;
                         imageWarningPopup.PopupClicked += this.ImageWarningPopup_PopupClicked;
                         await this.Navigation.PushPopupAsync(imageWarningPopup, false);
                     }

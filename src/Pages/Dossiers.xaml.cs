@@ -150,7 +150,7 @@ namespace MeltaNor.Pages
                 {
                     // The filter is applied to the last polled list. The next refresh puts back
                     // the full list in ItemsSource, whatever text is in the filter box.
-                    this.dossiersList.ItemsSource = dossierItems.FindAll(m => m.CodeAndCarLicense.IndexOf(dossierFilter.Text.Trim(), StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+                    this.dossiersList.ItemsSource = dossierItems.FindAll(m => m.CodeAndCarLicense.IndexOf(dossierFilter.Text.Trim(), StringComparison.OrdinalIgnoreCase) >= 0);
                 }
                 else
                 {

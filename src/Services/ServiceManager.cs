@@ -949,8 +949,7 @@ namespace MeltaNor.Services
 
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
-                            var buffer = await response.Content.ReadAsByteArrayAsync();
-                            var byteArray = buffer.ToArray();
+                            var byteArray = await response.Content.ReadAsByteArrayAsync();
 
                             var plate = JsonConvert.DeserializeObject<MeltaNor.Model.OpenALPR.RootObject>(Encoding.UTF8.GetString(byteArray, 0, byteArray.Length)).plate;
                             
