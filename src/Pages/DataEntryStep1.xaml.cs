@@ -634,7 +634,7 @@ namespace MeltaNor.Pages
             }
             catch (Exception ex)
             {
-                Log.AddErrorEntry(ex, "DataEntryStep2 - splitList");
+                Log.AddErrorEntry(ex, "DataEntryStep1 - splitList");
             }
 
             return list;

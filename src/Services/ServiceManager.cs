@@ -146,7 +146,7 @@ namespace MeltaNor.Services
         /// <returns>ConfigurationResults</returns>
         public static async Task<ConfigurationResults> GetConfigurationAsync(string token)
         {
-            var url = $"{Session.EndpointURL}GetConfiguration";
+            var url = $"{Session.EndpointURL}{MethodNames.GetConfiguration.Value}";
 
             try
             {
@@ -217,7 +217,7 @@ namespace MeltaNor.Services
         /// <param name="language">String</param>
         public static async Task GetTranslationsAsync(string token, string language)
         {
-            var url = $"{Session.EndpointURL}GetTranslations?language={language}";
+            var url = $"{Session.EndpointURL}{MethodNames.GetTranslations.Value}?language={language}";
 
             try
             {
@@ -258,7 +258,7 @@ namespace MeltaNor.Services
         /// <returns>OpenAlprKeyResults</returns>
         public static async Task<OpenAlprKeyResults> GetOpenAlprKeyAsync(string token)
         {
-            var url = $"{Session.EndpointURL}GetOpenALPRKey";
+            var url = $"{Session.EndpointURL}{MethodNames.GetOpenAlprKey.Value}";
 
             try
             {
@@ -704,7 +704,7 @@ namespace MeltaNor.Services
             }
             catch (Exception ex)
             {
-                Log.AddErrorEntry(ex, "UpdateDossierInfoAsync");
+                Log.AddErrorEntry(ex, "ResetDossierAsync");
                 return new WsResults
                 {
                     Success = false,
